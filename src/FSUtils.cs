@@ -122,7 +122,7 @@ using Ionic.Zlib;
 		public void DeleteFiles(FolderListingBase infs, FolderListingBase outfs, string searchPattern) {
 			List<string> list2;
 			try {
-				list2 = outfs.GetFileList(searchPattern).ToList<string>();
+				list2 = outfs.GetFileList("", searchPattern).ToList<string>();
 			} catch (Exception e) {
 				MsgBox("Could not read folder from " + outfs.Id + ": " + e.Message, "Error");
 				return;
@@ -130,7 +130,7 @@ using Ionic.Zlib;
 
 			List<string> list1;
 			try {
-				list1 = infs.GetFileList(searchPattern).ToList<string>();
+				list1 = infs.GetFileList("", searchPattern).ToList<string>();
 			} catch (Exception e) {
 				MsgBox("Could not read folder from " + infs.Id + ": " + e.Message, "Error");
 				return;
@@ -164,7 +164,7 @@ using Ionic.Zlib;
 
 				outfs.DeleteFile(fname);
 
-				if (j != 0 && folder != Path.GetDirectoryName(changesAll[j - 1])) {
+				if (j == 0 || folder != Path.GetDirectoryName(changesAll[j - 1])) {
 					// This is last for this folder
 					for (; folder != ""; folder = Path.GetDirectoryName(folder)) {
 						if (!outfs.IsFolderEmpty(folder)) {
@@ -1079,7 +1079,7 @@ using Ionic.Zlib;
 									Type class1 = a.GetTypes().Where(x => typeof(FolderListingBase).IsAssignableFrom(x)).FirstOrDefault();
 									if (class1 != null) {
 										// Yes it does - We are done
-										fileFormat = class1.Name;
+										fileFormat = class1.FullName;
 										break;
 									}
 								}
@@ -1130,10 +1130,6 @@ using Ionic.Zlib;
 					fileFormat = "lfs";
 			}
 
-			if (fileFormat=="") {
-				fileFormat = "lfs";
-			}
-
 			return true;
 		}
 
@@ -1176,6 +1172,7 @@ using Ionic.Zlib;
 					return new ZipFolder(path, System.IO.FileMode.OpenOrCreate) {
 						zip = { CompressionLevel = (Ionic.Zlib.CompressionLevel)iCompressionLevel }
 					};
+				case "":
 				case "lfs":
 					return new LocalFolder(path);
 			}
@@ -1296,6 +1293,7 @@ using Ionic.Zlib;
 
 				if (str.StartsWith("@")) {
 					strFilesList = str.Substring(1);
+					nonOptions.Add(str);
 				} else {
 					nonOptions.Add(str);
 				}
@@ -1402,7 +1400,7 @@ using Ionic.Zlib;
 				switch (fileFormat) {
 					case "exezip":
 					case "zip":
-						inputfs = new ZipFolder(nonOptions[0], System.IO.FileMode.OpenOrCreate);
+						inputfs = new ZipFolder(in_filename, System.IO.FileMode.OpenOrCreate);
 						break;
 					case "lfs":
 						inputfs = new LocalFolder(in_filename);
@@ -1499,7 +1497,7 @@ using Ionic.Zlib;
 					pw.ClosePerformsTransfer = true;
 				}
 
-				ThreadPool.QueueUserWorkItem(new WaitCallback(DoLongOperation), new object[] { inputfs, outputfs, patternIn, a1[0], strSaveInFolder, strOptions });
+				ThreadPool.QueueUserWorkItem(new WaitCallback(DoLongOperation), new object[] { inputfs, outputfs, patternIn, a1[0], strSaveInFolder, strOptions, nonOptionsOut, SaveAsFiles });
 				HWND hWnd = new HWND(GetForegroundWindow());
 
 				// Inhibit focus problem on debugger - execute mainform without owner
@@ -1537,8 +1535,8 @@ using Ionic.Zlib;
 				case EPeformOperation.eCopy:
 					progress.SetText("Extracting package...");
 
-					CopyFiles((FolderListingBase)os[0], (FolderListingBase)os[1], (string)os[2], null, (string)os[4], false
-						, null, (string)os[5]);
+					CopyFiles((FolderListingBase)os[0], (FolderListingBase)os[1], (string)os[2], (List<string>)os[6], (string)os[4], false
+						, (List<string>)os[7], (string)os[5]);
 					lBytesCopied = 0;
 					((FolderListingBase)os[1]).Save();
 					ProgressReportEnd();
@@ -1614,7 +1612,7 @@ using Ionic.Zlib;
 					bootfromfs.InitFromPath(exename, FileMode.Open, FileAccess.Read, true);
 				} else {
 					// Boot from local folder
-					bootfromfs.InitFromPath(exedir, FileMode.Open, FileAccess.ReadWrite);
+					bootfromfs.InitFromPath(exedir, FileMode.Open, FileAccess.ReadWrite, false);
 				}
 
 				if (WindowsApi.Is64BitProcess(null)) {
@@ -1723,7 +1721,7 @@ using Ionic.Zlib;
 						}
 						string cmdLine2 = String.Join(" ", cmdLine.ToArray());
 
-						Process.Start(FoundName, cmdLine2);
+						Process.Start(Path.Combine(exedir, FoundName), cmdLine2);
 						return 0;
 					}
 
@@ -1779,7 +1777,7 @@ using Ionic.Zlib;
 			return bootfromfs;
 		}
 
-		static private string LocateFile(string pattern, ref string foundName, string filename="",
+		static internal string LocateFile(string pattern, ref string foundName, string filename="",
 			bool bShowError = true, bool bTakeFirst = false) {
 			// Support for multiple variants. based on process bitness, selection using name is used.
 
@@ -1844,7 +1842,7 @@ using Ionic.Zlib;
 				List<string> nativeDlls = new List<string>();
 
 				// Extract supporting files for that file
-				VdcExplorerCopier.GetNativeDlls(bootfromfs, "", ref nativeDlls,false,false);
+				VdcExplorerCopier.GetNativeDlls(bootfromfs, subDir, ref nativeDlls,false,false);
 
 				foreach (string nativeName in nativeDlls) {
 					// get full path to native file...
@@ -1852,18 +1850,18 @@ using Ionic.Zlib;
 					string localDll = Path.Combine(subDir, nativeName);
 
 					// extract it to a temp file...
-					firstName = bootfromfs.ExtractAsTemporary(ref tempFolder, localDll);
+					bootfromfs.ExtractAsTemporary(ref tempFolder, localDll);
 
 					// In case if there is "pdb" variant of that dll trough extract it too:
 					string pdbQual = LocatePdb(Path.GetFileNameWithoutExtension(nativeName));
 
 					if (pdbQual != "") {
 
-						CopyFile(LocalFolder.Instance, LocalFolder.Instance, pdbQual, Path.GetDirectoryName(firstName) + "\\" + Path.GetFileName(pdbQual));
+						CopyFile(LocalFolder.Instance, LocalFolder.Instance, pdbQual, tempFolder + "\\" + Path.GetFileName(pdbQual));
 					}
 				}
 
-				return Assembly.LoadFrom(firstName);
+				return Assembly.LoadFrom(bootfromfs.ExtractAsTemporary(ref tempFolder, firstName));
 
 			}
 
