@@ -59,15 +59,16 @@ namespace FSUtilsNS {
 		IEnumerable<string> NamesBelow(string path, bool bFolders) {
 			string prefix = Prefix(path);
 			foreach (ZipEntry e in zip.Entries) {
-				if (!e.FileName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+				string name = e.FileName.TrimEnd('/');
+				if (!name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || name.Length == prefix.Length)
 					continue;
-				string name = e.FileName.Substring(prefix.Length).TrimEnd('/');
+				name = name.Substring(prefix.Length);
 				if (bFolders) {
 					// Folders without an entry of their own are named by the paths below them.
 					string[] parts = name.Split('/');
 					for (int i = 1; i < parts.Length + (e.IsDirectory ? 1 : 0); i++)
 						yield return string.Join("/", parts, 0, i);
-				} else if (!e.IsDirectory && name != "") {
+				} else if (!e.IsDirectory) {
 					yield return name;
 				}
 			}
@@ -139,7 +140,7 @@ namespace FSUtilsNS {
 		}
 
 		public override bool IsFolderEmpty(string path) {
-			return !NamesBelow(path, true).Any();
+			return !NamesBelow(path, false).Any() && !NamesBelow(path, true).Any();
 		}
 
 		public override void CreateFolder(string path) {

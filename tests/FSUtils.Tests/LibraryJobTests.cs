@@ -87,6 +87,8 @@ namespace FSUtilsNS.Tests {
 				Assert.Empty(fs.GetFileList("none"));
 				Assert.Equal(new[] { "sub" }, fs.GetFolderList());
 				Assert.False(fs.IsFolderEmpty("sub"));
+				fs.CreateFolder("empty");
+				Assert.True(fs.IsFolderEmpty("empty"));
 				Assert.Equal(5, fs.GetAttributes("a.txt", "size").Size);
 			}
 			Assert.Throws<FileNotFoundException>(() => new ZipFolder(Path.Combine(dir, "none.zip"), FileMode.Open));
