@@ -2,7 +2,6 @@ namespace FSUtilsNS {
 	using System;
 	using System.IO;
 	using System.Linq;
-	using System.Text.RegularExpressions;
 
 	/// <summary>
 	/// Times, size and attributes of a file or folder. GetAttributes fills what its comma list
@@ -63,14 +62,6 @@ namespace FSUtilsNS {
 				s.CopyTo(ms);
 				return ms.ToArray();
 			}
-		}
-
-		/// <summary>
-		/// Whether a name matches a wildcard pattern (* and ?), as the folder listings match them.
-		/// </summary>
-		protected static bool IsMatch(string name, string pattern) {
-			string regex = "^" + Regex.Escape(pattern ?? "*").Replace(@"\*", ".*").Replace(@"\?", ".") + "$";
-			return Regex.IsMatch(name, regex, RegexOptions.IgnoreCase);
 		}
 
 		/// <summary>Attributes with what the comma list names filled.</summary>

@@ -3,6 +3,7 @@ namespace FSUtilsNS {
 	using System.Collections.Generic;
 	using System.IO;
 	using System.Linq;
+	using System.Text.RegularExpressions;
 	using Ionic.Zip;
 
 	/// <summary>
@@ -74,9 +75,11 @@ namespace FSUtilsNS {
 			}
 		}
 
+		/// <summary>The names whose last part matches the wildcard pattern (* and ?), as folder listings match them.</summary>
 		string[] Matching(IEnumerable<string> names, string pattern, bool bCurrentOnly) {
+			Regex wildcard = new Regex("^" + Regex.Escape(pattern ?? "*").Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase);
 			return names.Distinct(StringComparer.OrdinalIgnoreCase)
-				.Where(n => !(bCurrentOnly && n.Contains('/')) && IsMatch(n.Substring(n.LastIndexOf('/') + 1), pattern))
+				.Where(n => !(bCurrentOnly && n.Contains('/')) && wildcard.IsMatch(n.Substring(n.LastIndexOf('/') + 1)))
 				.Select(n => n.Replace('/', Path.DirectorySeparatorChar)).ToArray();
 		}
 
