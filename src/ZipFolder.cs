@@ -5,6 +5,7 @@ namespace FSUtilsNS {
 	using System.Linq;
 	using System.Text.RegularExpressions;
 	using Ionic.Zip;
+	using MWA.Progress;
 
 	/// <summary>
 	/// A zip archive (or a self-extracting exe: a stub with the zip behind it) seen as a folder.
@@ -18,6 +19,11 @@ namespace FSUtilsNS {
 		public string zipFilename;
 		public ZipFile zip;
 		string sfxStub;
+		bool bSaveCancelled;
+		long lSaveTotal;
+
+		/// <summary>The window the save reports to, and whose Cancel stops it; set by FSUtils while it shows.</summary>
+		public IProgressCallback progress { get; set; }
 
 		public ZipFolder(string zipFilename, FileMode mode) {
 			this.zipFilename = zipFilename;
@@ -167,8 +173,7 @@ namespace FSUtilsNS {
 
 		public override FileOrFolderAttributes GetAttributes(string file, string attributes = "lastaccesstime,creationtime,lastwritetime,attributes") {
 			ZipEntry entry = ExistingEntry(file);
-			long size = entry.Source == ZipEntrySource.Stream ? entry.InputStream.Length : entry.UncompressedSize;
-			return Attributes(attributes, entry.ModifiedTime, entry.AccessedTime, entry.CreationTime, size, entry.Attributes);
+			return Attributes(attributes, entry.ModifiedTime, entry.AccessedTime, entry.CreationTime, Size(entry), entry.Attributes);
 		}
 
 		public override void SetAttributes(string file, FileOrFolderAttributes attr) {
@@ -197,8 +202,38 @@ namespace FSUtilsNS {
 			sfxStub = stubPath;
 		}
 
+		static long Size(ZipEntry entry) {
+			return entry.IsDirectory ? 0 : entry.Source == ZipEntrySource.Stream ? entry.InputStream.Length : entry.UncompressedSize;
+		}
+
+		/// <summary>
+		/// Steps the window through the entries as they are written, from FSUtils.lBytesCopied on,
+		/// and cancels the save when the window is being cancelled.
+		/// </summary>
+		void ReportSave(object sender, SaveProgressEventArgs e) {
+			if (progress == null)
+				return;
+			if (e.EventType == ZipProgressEventType.Saving_Started) {
+				lSaveTotal = zip.Entries.Sum(Size);
+			} else if (e.EventType == ZipProgressEventType.Saving_BeforeWriteEntry) {
+				long size = Size(e.CurrentEntry);
+				progress.StepOneFile(FSUtils.lBytesCopied, lSaveTotal, size);
+				progress.SetText(Path.GetFileName(e.CurrentEntry.FileName.TrimEnd('/')) + " ...");
+				FSUtils.lBytesCopied += size;
+			} else if (e.EventType == ZipProgressEventType.Saving_EntryBytesRead) {
+				progress.StepFileTo(e.BytesTransferred);
+			} else {
+				return;
+			}
+			e.Cancel = bSaveCancelled = progress.IsAborting;
+		}
+
+		/// <summary>A save cancelled through the window leaves the file as it was.</summary>
 		public override void Save() {
 			string file = IoPath(zipFilename);
+			bSaveCancelled = false;
+			zip.SaveProgress -= ReportSave; // once, however often the archive is saved
+			zip.SaveProgress += ReportSave;
 			if (sfxStub == null) {
 				zip.Save(file);
 				return;
@@ -208,6 +243,10 @@ namespace FSUtilsNS {
 				byte[] stub = File.ReadAllBytes(IoPath(sfxStub));
 				fs.Write(stub, 0, stub.Length);
 				zip.Save(fs);
+			}
+			if (bSaveCancelled) {
+				File.Delete(temp);
+				return;
 			}
 			zip.Dispose();
 			File.Delete(file);

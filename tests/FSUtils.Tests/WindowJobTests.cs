@@ -53,6 +53,33 @@ namespace FSUtilsNS.Tests {
 		}
 
 		[Fact]
+		public void CancelDuringTheSaveWritesNoArchiveAndReturns4() {
+			string dir = NewFolder();
+			byte[] bytes = new byte[3000000];
+			Random random = new Random(1);
+			for (int i = 0; i < 20; i++) {
+				random.NextBytes(bytes);
+				File.WriteAllBytes(Write(dir, "big/f" + i + ".bin", ""), bytes);
+			}
+			// The user cancels once the archive is being written: its temporary file stands beside it.
+			ThreadPool.QueueUserWorkItem(o => {
+				for (int i = 0; i < 6000 && Directory.GetFiles(dir).Length == 0; i++)
+					Thread.Sleep(10);
+				ProgressWindow window = FSUtils.progress as ProgressWindow;
+				window?.Invoke((MethodInvoker)(() => window.Controls.OfType<Button>().Single(b => b.Text == "Cancel").PerformClick()));
+			});
+			FSUtils.EResultCode result = FSUtils.EResultCode.eSuccess;
+			try {
+				Environment.CurrentDirectory = dir;
+				RunOnUiThread(() => result = new FSUtils().LMain(new[] { "/ui", "big", "big.zip", "/mx9" }));
+			} finally {
+				ResetProgram();
+			}
+			Assert.Equal(FSUtils.EResultCode.eErrAborted, result);
+			Assert.Empty(Directory.GetFiles(dir));
+		}
+
+		[Fact]
 		public void AsyncCopyFilesCopiesWithTheWindowOverTheCallersForm() {
 			string src = NewSource(NewFolder()), dst = NewFolder();
 			List<bool> results = new List<bool>();
