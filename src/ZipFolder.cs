@@ -19,7 +19,6 @@ namespace FSUtilsNS {
 		public string zipFilename;
 		public ZipFile zip;
 		string sfxStub;
-		bool bSaveCancelled;
 		long lSaveTotal;
 
 		/// <summary>The window the save reports to, and whose Cancel stops it; set by FSUtils while it shows.</summary>
@@ -225,13 +224,12 @@ namespace FSUtilsNS {
 			} else {
 				return;
 			}
-			e.Cancel = bSaveCancelled = progress.IsAborting;
+			e.Cancel = progress.IsAborting;
 		}
 
 		/// <summary>A save cancelled through the window leaves the file as it was.</summary>
 		public override void Save() {
 			string file = IoPath(zipFilename);
-			bSaveCancelled = false;
 			zip.SaveProgress -= ReportSave; // once, however often the archive is saved
 			zip.SaveProgress += ReportSave;
 			if (sfxStub == null) {
@@ -244,7 +242,7 @@ namespace FSUtilsNS {
 				fs.Write(stub, 0, stub.Length);
 				zip.Save(fs);
 			}
-			if (bSaveCancelled) {
+			if (progress != null && progress.IsAborting) {
 				File.Delete(temp);
 				return;
 			}
