@@ -409,7 +409,7 @@ namespace FSUtilsNS
                 if (bMakeRelative)
                     return path.Substring(pathPrefix.Length);
                 
-                return pathPrefix + '\\' + path;
+                return path.Length == pathPrefix.Length ? path : pathPrefix + '\\' + path;
             }
 
             // if Path starts with Zipfile then remove it, 

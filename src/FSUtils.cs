@@ -315,8 +315,10 @@ using Ionic.Zlib;
 				break;
 			}
 
-			if (!succeed)
+			if (!succeed) {
+				inf.Close();
 				return false;
+			}
 
 			byte[] buffer = new byte[8192];
 			int bytesRead = 0;
@@ -706,6 +708,7 @@ using Ionic.Zlib;
 				}
 
 				if (bAborted) {
+					inf.Close();
 					num--;
 					break;
 				}
@@ -804,7 +807,7 @@ using Ionic.Zlib;
 
 				for (; num >= 0; num--) {
 					string outFName = targetFiles[changesAllIndexes[num]];
-					if (outfs.FileExists(outFName)) {
+					if (!list2.Contains(outFName) && outfs.FileExists(outFName)) {
 						outfs.DeleteFile(outFName);
 					}
 					ProgressReport("Reverting changes...", (long)percDone, 100);
@@ -1117,7 +1120,7 @@ using Ionic.Zlib;
 						break;
 
 					case ".exe":
-						fileFormat = "zip"; break;
+						fileFormat = "exezip"; break;
 				}
 			}
 
@@ -1198,7 +1201,7 @@ using Ionic.Zlib;
 			ProbeGUI();
 
 			int eDefaultFormat = 0;
-			int iCompressionLevel = 0;
+			int iCompressionLevel = (int)CompressionLevel.Default;
 			List<string> nonOptions = new List<string>();
 			string strFilesList = null;
 			string strParamSfxStub = null;
@@ -1258,6 +1261,8 @@ using Ionic.Zlib;
 							g_bPerformDelete = true;
 							break;
 						case "savein":
+							if (i + 1 == args.Length)
+								continue;
 							strSaveInFolder = args[i + 1];
 							i++;
 							break;
@@ -1705,7 +1710,7 @@ using Ionic.Zlib;
 						// Strip out /vdc or /boot so that the started bootstrap does not repeat them.
 						List<string> cmdLine = args.ToList();
 						for (int v = 0; v < cmdLine.Count; v++) {
-							if (cmdLine[v].StartsWith("/") || args[v].StartsWith("-")) {
+							if (cmdLine[v].StartsWith("/") || cmdLine[v].StartsWith("-")) {
 								string txt = cmdLine[v].Substring(1).ToLower();
 								if (txt == "vdc" || txt == "boot") {
 									cmdLine.RemoveAt(v);

@@ -38,7 +38,7 @@ public static class Explorer {
 		public void PluginStorageServesAsInputAndOutput() {
 			string dir = NewFolder();
 			NewSource(dir);
-			Compile(Path.Combine(dir, "myfs.dll"), "public class MyFs : FSUtilsNS.LocalFolder { public MyFs(string root) : base(root) { } }", Exe);
+			Compile(Path.Combine(dir, "myfs.dll"), "namespace Ext { public class MyFs : FSUtilsNS.LocalFolder { public MyFs(string root) : base(root) { } } }", Exe);
 			Assert.Equal(0, Run(dir, "/c", "myfs://src", "out.zip").Code);
 			Assert.Equal(0, Run(dir, "/c", "out.zip", "myfs://dst").Code);
 			Assert.Equal("charlie", File.ReadAllText(Path.Combine(dir, "dst/sub/c.txt")));

@@ -62,13 +62,16 @@ namespace FSUtilsNS.Tests {
 		[Fact]
 		public void WritesASelfExtractingFileThatStillReadsAsAZip() {
 			string dir = NewFolder(), src = NewSource(dir), stub = Write(dir, "stub.exe", "STUB");
-			Assert.Equal(0, Run(dir, "/c", "src", "out.zip", "/sfx", stub).Code);
-			string sfx = Path.Combine(dir, "out.zip");
-			Assert.Equal("STUB", new string(File.ReadAllBytes(sfx).Take(4).Select(b => (char)b).ToArray()));
-			Assert.True(ZipFolder.IsZipFile(sfx));
-			Assert.Contains(Path.Combine("sub", "c.txt"), new ZipFolder(sfx, FileMode.Open).GetFileList());
-			Assert.Equal(0, Run(dir, "/c", "out.zip", "dst").Code);
-			Assert.Equal(Files(src), Files(Path.Combine(dir, "dst")));
+			// An .exe name takes the stub as a .zip name does.
+			foreach (string name in new[] { "out.zip", "out.exe" }) {
+				Assert.Equal(0, Run(dir, "/c", "src", name, "/sfx", stub).Code);
+				string sfx = Path.Combine(dir, name);
+				Assert.Equal("STUB", new string(File.ReadAllBytes(sfx).Take(4).Select(b => (char)b).ToArray()));
+				Assert.True(ZipFolder.IsZipFile(sfx));
+				Assert.Contains(Path.Combine("sub", "c.txt"), new ZipFolder(sfx, FileMode.Open).GetFileList());
+				Assert.Equal(0, Run(dir, "/c", name, name.Replace('.', '_')).Code);
+				Assert.Equal(Files(src), Files(Path.Combine(dir, name.Replace('.', '_'))));
+			}
 		}
 
 		[Fact]

@@ -24,12 +24,9 @@ namespace FSUtilsNS.Tests {
 			Assert.Equal("charlie", File.ReadAllText(Path.Combine(dir, "out/sub/c.txt")));
 		}
 
-		[Fact]
-		public void CancelInTheWindowRollsTheCopyBackAndReturns4() {
-			string dir = NewFolder(), src = NewSource(dir), dst = Path.Combine(dir, "dst");
-			Write(dst, "a.txt", "older");
+		/// <summary>Runs LMain with the window, cancelled from the worker's first call of fileReplacePrompt, before any file is copied.</summary>
+		static FSUtils.EResultCode CopyCancelledInTheWindow(string dir, params string[] args) {
 			bool bCancelled = false;
-			// The worker asks whether to replace a.txt: the user cancels in the window meanwhile.
 			FSUtils.fileReplacePrompt = (source, target, sourceAttr, targetAttr, infs, outfs) => {
 				ProgressWindow window = (ProgressWindow)FSUtils.progress;
 				if (!bCancelled) {
@@ -43,13 +40,27 @@ namespace FSUtilsNS.Tests {
 			FSUtils.EResultCode result = FSUtils.EResultCode.eSuccess;
 			try {
 				Environment.CurrentDirectory = dir;
-				RunOnUiThread(() => result = new FSUtils().LMain(new[] { "/ui", "src", "dst" }));
+				RunOnUiThread(() => result = new FSUtils().LMain(args));
 			} finally {
 				ResetProgram();
 			}
-			Assert.Equal(FSUtils.EResultCode.eErrAborted, result);
+			return result;
+		}
+
+		[Fact]
+		public void CancelInTheWindowRollsTheCopyBackAndReturns4() {
+			string dir = NewFolder(), src = NewSource(dir), dst = Path.Combine(dir, "dst");
+			// The worker asks whether to replace a.txt: the user cancels in the window meanwhile.
+			Write(dst, "a.txt", "older");
+			Assert.Equal(FSUtils.EResultCode.eErrAborted, CopyCancelledInTheWindow(dir, "/ui", "src", "dst"));
 			Assert.False(File.Exists(Path.Combine(dst, "b.log")));
 			Assert.False(Directory.Exists(Path.Combine(dst, "sub")));
+
+			// The rollback deletes only what the copy made: files the target held before stay.
+			foreach (string name in new[] { "b.log", "sub/c.txt", ".h.txt" })
+				Write(dst, name, "older");
+			Assert.Equal(FSUtils.EResultCode.eErrAborted, CopyCancelledInTheWindow(dir, "/ui", "src", "dst"));
+			Assert.Equal(4, Directory.GetFiles(dst, "*", SearchOption.AllDirectories).Length);
 		}
 
 		[Fact]
