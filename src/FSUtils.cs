@@ -62,12 +62,12 @@ using Ionic.Zlib;
 		[DllImport("user32.dll", ExactSpelling = true, CharSet = CharSet.Auto)]
 		public static extern IntPtr GetForegroundWindow();
 
-		private static List<string> GetChanges(List<string> list1, List<string> list2, bool bGetNonExistant = true) {
-			List<string> ret = new List<string>(list2);
+		private static List<string> GetChanges(List<string> compareTo, List<string> names, bool bGetNonExistant = true) {
+			List<string> ret = new List<string>(names);
 
 			for (int j = 0; j < ret.Count; j++) {
 				bool exists = false;
-				foreach (string str in list1) {
+				foreach (string str in compareTo) {
 					if (str == ret[j]) {
 						exists = true;
 						break;
@@ -91,13 +91,13 @@ using Ionic.Zlib;
 
 			return ret;
 		}
-		private static List<int> GetChangeIndexes(List<string> list1, List<string> list2, bool bGetNonExistant = true) {
-			List<int> ret = new List<int>(list2.Count);
+		private static List<int> GetChangeIndexes(List<string> compareTo, List<string> names, bool bGetNonExistant = true) {
+			List<int> ret = new List<int>(names.Count);
 
-			for (int j = 0; j < list2.Count; j++) {
+			for (int j = 0; j < names.Count; j++) {
 				bool exists = false;
-				foreach (string str in list1) {
-					if (str == list2[j]) {
+				foreach (string str in compareTo) {
+					if (str == names[j]) {
 						exists = true;
 						break;
 					}
@@ -120,24 +120,24 @@ using Ionic.Zlib;
 		}
 
 		public void DeleteFiles(FolderListingBase infs, FolderListingBase outfs, string searchPattern) {
-			List<string> list2;
+			List<string> targetFiles;
 			try {
-				list2 = outfs.GetFileList("", searchPattern).ToList<string>();
+				targetFiles = outfs.GetFileList("", searchPattern).ToList<string>();
 			} catch (Exception e) {
 				MsgBox("Could not read folder from " + outfs.Id + ": " + e.Message, "Error");
 				return;
 			}
 
-			List<string> list1;
+			List<string> sourceFiles;
 			try {
-				list1 = infs.GetFileList("", searchPattern).ToList<string>();
+				sourceFiles = infs.GetFileList("", searchPattern).ToList<string>();
 			} catch (Exception e) {
 				MsgBox("Could not read folder from " + infs.Id + ": " + e.Message, "Error");
 				return;
 			}
 
 
-			List<string> changesAll = GetChanges(list1, list2, false);
+			List<string> changesAll = GetChanges(sourceFiles, targetFiles, false);
 
 			for (int j = 0; j < changesAll.Count; j++) {
 				string fname = changesAll[j];
@@ -227,7 +227,7 @@ using Ionic.Zlib;
 
 		public static bool CopyFiles(AnyFolder infs, AnyFolder outfs,
 			List<string> sourceFilesRelPath, string sourcePath, string targetPath) {
-			List<string> sourceFiles2 = new List<string>(sourceFilesRelPath.Count);
+			List<string> sourceFiles = new List<string>(sourceFilesRelPath.Count);
 			List<string> SaveAsFiles = new List<string>(sourceFilesRelPath.Count);
 
 			for (int j = 0; j < sourceFilesRelPath.Count; j++) {
@@ -235,19 +235,19 @@ using Ionic.Zlib;
 				string destFilename = Path.Combine(targetPath, sourceFilesRelPath[j]);
 				sourceFilename = infs.PathRelative(sourceFilename, true);
 				destFilename = outfs.PathRelative(destFilename, true);
-				sourceFiles2.Add(sourceFilename);
+				sourceFiles.Add(sourceFilename);
 				SaveAsFiles.Add(destFilename);
 			}
 
-			return CopyFiles(infs.fs, outfs.fs, "*", sourceFiles2, null, false
+			return CopyFiles(infs.fs, outfs.fs, "*", sourceFiles, null, false
 				, SaveAsFiles, "");
 		}
 
 
 		public static bool CopyFiles(AnyFolder infs, AnyFolder outfs, string sourcePath, string targetPath, string listOpt="") {
 
-			List<string> sourceFiles2 = infs.GetFileList(sourcePath, "*", listOpt).ToList<string>();
-			return CopyFiles(infs, outfs, sourceFiles2, sourcePath, targetPath);
+			List<string> sourceFiles = infs.GetFileList(sourcePath, "*", listOpt).ToList<string>();
+			return CopyFiles(infs, outfs, sourceFiles, sourcePath, targetPath);
 		}
 
 		public static bool CopyFile(FolderListingBase infs, FolderListingBase outfs, string sourceFileName, string destFileName) {
@@ -271,9 +271,9 @@ using Ionic.Zlib;
 
 			if (bVerbose) {
 				string srcFile = PathJoin(infs.FolderName,sourceFileName);
-				string destFolder = PathJoin(outfs.FolderName,destFileName);
+				string destFile = PathJoin(outfs.FolderName,destFileName);
 
-				Print(string.Format("Copying {0} to {1} ... ", srcFile, destFolder));
+				Print(string.Format("Copying {0} to {1} ... ", srcFile, destFile));
 			}
 
 			// Become source file handle
@@ -516,13 +516,13 @@ using Ionic.Zlib;
 				}
 			}
 
-			List<string> list2;
+			List<string> existingTargetFiles;
 			try {
 				List<string> distinctTargetFolders = targetFiles.Select(x => Path.GetDirectoryName(x)).Distinct().ToList<string>();
 
-				list2 = new List<string>();
+				existingTargetFiles = new List<string>();
 				foreach (string folder in distinctTargetFolders) {
-					list2.AddRange(outfs.GetFileList(folder, "*", "current").Select(x => Path.Combine(folder, x)));
+					existingTargetFiles.AddRange(outfs.GetFileList(folder, "*", "current").Select(x => Path.Combine(folder, x)));
 				}
 			} catch (Exception e) {
 				MsgBox("Could not read folder from " + outfs.Id + ": " + e.Message, "Error");
@@ -530,10 +530,10 @@ using Ionic.Zlib;
 			}
 
 			// See if destination targets already exists
-			List<int> changesAllIndexes = GetChangeIndexes(list2, targetFiles);
+			List<int> changesAllIndexes = GetChangeIndexes(existingTargetFiles, targetFiles);
 			int countNew = changesAllIndexes.Count;
 
-			List<int> changesExistingIndexex = GetChangeIndexes(list2, targetFiles, false);
+			List<int> changesExistingIndexes = GetChangeIndexes(existingTargetFiles, targetFiles, false);
 
 			List<string> createdFolders = new List<string>();
 
@@ -542,36 +542,36 @@ using Ionic.Zlib;
 
 			for (int j = 0; j < changesAllIndexes.Count; j++) {
 				string fname = sourceFiles[changesAllIndexes[j]];
-				FileOrFolderAttributes sourceattr_a1 = infs.GetAttributes(fname, "size");
-				lTotalBytesToCopy += sourceattr_a1.Size;
+				FileOrFolderAttributes sourceattr = infs.GetAttributes(fname, "size");
+				lTotalBytesToCopy += sourceattr.Size;
 
 				if (progress != null) {
 					if (progress.OpenPerformsTransfer) {
-						lTotalBytesToCopy += sourceattr_a1.Size;
+						lTotalBytesToCopy += sourceattr.Size;
 					}
 
 					if (progress.ClosePerformsTransfer) {
-						lTotalBytesToCopy += sourceattr_a1.Size;
+						lTotalBytesToCopy += sourceattr.Size;
 					}
 				}
 
 			}
 
 			for (int pass = 0; pass < 2; pass++) {
-				for (int j = 0; j < changesExistingIndexex.Count; j++) {
-					string fname = sourceFiles[changesExistingIndexex[j]];
-					string outFName = targetFiles[changesExistingIndexex[j]];
-					FileOrFolderAttributes sourceattr_a1 = infs.GetAttributes(fname, "lastwritetime,size,attributes");
-					FileOrFolderAttributes targetattr_a1 = outfs.GetAttributes(outFName, "lastwritetime,size,attributes");
+				for (int j = 0; j < changesExistingIndexes.Count; j++) {
+					string fname = sourceFiles[changesExistingIndexes[j]];
+					string outFName = targetFiles[changesExistingIndexes[j]];
+					FileOrFolderAttributes sourceattr = infs.GetAttributes(fname, "lastwritetime,size,attributes");
+					FileOrFolderAttributes targetattr = outfs.GetAttributes(outFName, "lastwritetime,size,attributes");
 
-					if (Math.Abs(sourceattr_a1.LastWriteTime.Subtract(targetattr_a1.LastWriteTime).TotalSeconds) < 1
-						&& sourceattr_a1.Size == targetattr_a1.Size
-						&& MeaningfulAttributes(sourceattr_a1.Attributes) == MeaningfulAttributes(targetattr_a1.Attributes)) {
+					if (Math.Abs(sourceattr.LastWriteTime.Subtract(targetattr.LastWriteTime).TotalSeconds) < 1
+						&& sourceattr.Size == targetattr.Size
+						&& MeaningfulAttributes(sourceattr.Attributes) == MeaningfulAttributes(targetattr.Attributes)) {
 						continue; // Well there seems to be similar file at least
 					}
 
 					if (fileReplacePrompt != null) {
-						switch (fileReplacePrompt(fname, outFName, sourceattr_a1, targetattr_a1, infs, outfs)) {
+						switch (fileReplacePrompt(fname, outFName, sourceattr, targetattr, infs, outfs)) {
 							case FileReplaceAction.DoFileReplace:
 							default:
 								break;
@@ -583,21 +583,21 @@ using Ionic.Zlib;
 					}
 
 					if (pass != 0) {
-						lTotalBytesToCopy += sourceattr_a1.Size;
+						lTotalBytesToCopy += sourceattr.Size;
 
 						if (progress != null) {
 							if (progress.OpenPerformsTransfer) {
-								lTotalBytesToCopy += sourceattr_a1.Size;
+								lTotalBytesToCopy += sourceattr.Size;
 							}
 
 							if (progress.ClosePerformsTransfer) {
-								lTotalBytesToCopy += sourceattr_a1.Size;
+								lTotalBytesToCopy += sourceattr.Size;
 							}
 						}
 
-						changesAllIndexes.Add(changesExistingIndexex[j]);
+						changesAllIndexes.Add(changesExistingIndexes[j]);
 
-						changesExistingIndexex.RemoveAt(j);
+						changesExistingIndexes.RemoveAt(j);
 						j--;
 					}
 				}
@@ -652,13 +652,13 @@ using Ionic.Zlib;
 				if (progress != null) {
 					progress.StepOneFile(lBytesCopied, lTotalBytesToCopy, filesize);
 
-					string filenamex = "";
+					string fileText = "";
 					try {
-						filenamex = Path.GetFileName(fname);
-						filenamex += " ...";
+						fileText = Path.GetFileName(fname);
+						fileText += " ...";
 					} catch {
 					}
-					progress.SetText(filenamex);
+					progress.SetText(fileText);
 				}
 
 				// Become source file handle
@@ -715,7 +715,7 @@ using Ionic.Zlib;
 
 				byte[] buffer = new byte[8192];
 				int bytesRead = 0;
-				long bytesRead2 = 0;
+				long fileBytesCopied = 0;
 				while (!bAborted) {
 					try {
 						bytesRead = inf.Read(buffer, 0, buffer.Length);
@@ -730,11 +730,11 @@ using Ionic.Zlib;
 						break;
 
 					lBytesCopied += bytesRead;
-					bytesRead2 += bytesRead;
+					fileBytesCopied += bytesRead;
 
 					if (progress != null) {
 
-						ProgressReport(null, lBytesCopied, lTotalBytesToCopy, bytesRead2);
+						ProgressReport(null, lBytesCopied, lTotalBytesToCopy, fileBytesCopied);
 					}
 
 					if (progress != null && progress.IsAborting) {
@@ -807,7 +807,7 @@ using Ionic.Zlib;
 
 				for (; num >= 0; num--) {
 					string outFName = targetFiles[changesAllIndexes[num]];
-					if (!list2.Contains(outFName) && outfs.FileExists(outFName)) {
+					if (!existingTargetFiles.Contains(outFName) && outfs.FileExists(outFName)) {
 						outfs.DeleteFile(outFName);
 					}
 					ProgressReport("Reverting changes...", (long)percDone, 100);
@@ -834,15 +834,15 @@ using Ionic.Zlib;
 			}
 
 			if (bShowMessageWhenNoAction || bVerbose) {
-				if (!bAborted && changesExistingIndexex.Count != 0) {
-					if (changesExistingIndexex.Count == 1 && changesAllIndexes.Count == 0) {
+				if (!bAborted && changesExistingIndexes.Count != 0) {
+					if (changesExistingIndexes.Count == 1 && changesAllIndexes.Count == 0) {
 						string fn = PathJoin(outfs.FolderName, targetFiles[0]);
 						if (bShowMessageWhenNoAction) {
 							PrintLine(fn + " is up-to-date");
 						}
 					} else {
 						if (bShowMessageWhenNoAction) {
-							PrintLine(outfs.FolderName + ": " + changesExistingIndexex.Count.ToString() + " files are up-to-date.");
+							PrintLine(outfs.FolderName + ": " + changesExistingIndexes.Count.ToString() + " files are up-to-date.");
 						}
 					}
 				}
@@ -862,7 +862,7 @@ using Ionic.Zlib;
 			}
 
 			if (g_bPerformDelete) {
-				List<string> changesAll = GetChanges(targetFiles, list2);
+				List<string> changesAll = GetChanges(targetFiles, existingTargetFiles);
 
 				foreach (string str in changesAll) {
 					outfs.DeleteFile(str);
@@ -1076,13 +1076,13 @@ using Ionic.Zlib;
 							// Lets try to load specified .dll
 							string pluginName = prefix + ".dll";
 							if (File.Exists(pluginName)) {
-								Assembly a = Assembly.LoadFrom(pluginName);
-								if (a != null) {
+								Assembly library = Assembly.LoadFrom(pluginName);
+								if (library != null) {
 									// Does it contain FolderListingBase derived class?
-									Type class1 = a.GetTypes().Where(x => typeof(FolderListingBase).IsAssignableFrom(x)).FirstOrDefault();
-									if (class1 != null) {
+									Type fsType = library.GetTypes().Where(x => typeof(FolderListingBase).IsAssignableFrom(x)).FirstOrDefault();
+									if (fsType != null) {
 										// Yes it does - We are done
-										fileFormat = class1.FullName;
+										fileFormat = fsType.FullName;
 										break;
 									}
 								}
@@ -1185,12 +1185,12 @@ using Ionic.Zlib;
 				Console.Write("Instantiating '" + fileFormat + "'...    ");
 			}
 
-			FolderListingBase outfs2 = Activator.CreateInstance(GetType2(fileFormat), path) as FolderListingBase;
+			FolderListingBase pluginfs = Activator.CreateInstance(GetType2(fileFormat), path) as FolderListingBase;
 
 			if (!UseGUI) {
 				Console.WriteLine("ok.");
 			}
-			return outfs2;
+			return pluginfs;
 		}
 
 		[STAThread]
@@ -1379,9 +1379,9 @@ using Ionic.Zlib;
 						if (Directory.Exists(srcname)) {
 
 							foreach (string fileWithinDir in LocalFolder.Instance.GetFileList(srcname, "*", strOptions)) {
-								string v2 = Path.Combine(srcname, fileWithinDir);
+								string sourceFile = Path.Combine(srcname, fileWithinDir);
 
-								nonOptionsOut.Add(v2);
+								nonOptionsOut.Add(sourceFile);
 								string targetName = Path.Combine(filenameOnly, fileWithinDir);
 								SaveAsFiles.Add(targetName);
 							}
@@ -1758,11 +1758,11 @@ using Ionic.Zlib;
 					return (int) new FSUtils().LMain(args);
 				}
 			} catch (Exception e) {
-				string s1 = e.Message;
+				string message = e.Message;
 				if (e.InnerException!=null) {
-					s1 = e.InnerException.Message;
+					message = e.InnerException.Message;
 				}
-				MsgBox(s1, "Error");
+				MsgBox(message, "Error");
 				return -5;
 			}
 
@@ -1942,14 +1942,14 @@ using Ionic.Zlib;
 
 					if (bootfromfs.IsZip()) {
 
-						string pdb1 = appPath + "\\" + name + ".pdb";
-						if (File.Exists(pdb1)) {
-							pdbImage = File.ReadAllBytes(pdb1);
+						string pdbInAppFolder = appPath + "\\" + name + ".pdb";
+						if (File.Exists(pdbInAppFolder)) {
+							pdbImage = File.ReadAllBytes(pdbInAppFolder);
 						}
 
-						string pdb2 = appPath + "\\..\\" + name + ".pdb";
-						if (File.Exists(pdb2)) {
-							pdbImage = File.ReadAllBytes(pdb2);
+						string pdbInParentFolder = appPath + "\\..\\" + name + ".pdb";
+						if (File.Exists(pdbInParentFolder)) {
+							pdbImage = File.ReadAllBytes(pdbInParentFolder);
 						}
 
 
@@ -1982,9 +1982,9 @@ using Ionic.Zlib;
 		}
 
 		static Assembly CurrentDomain_AssemblyResolve(Object sender, ResolveEventArgs args) {
-			AssemblyName asnm = new AssemblyName(args.Name);
+			AssemblyName assemblyName = new AssemblyName(args.Name);
 
-			return AsmLoad(asnm.Name, ".dll");
+			return AsmLoad(assemblyName.Name, ".dll");
 		}
 	}
 }
