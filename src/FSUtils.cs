@@ -190,9 +190,7 @@ using Ionic.Zlib;
 		}
 
 		static private bool IsExceptionRetriable(Exception ex) {
-			string exname1 = ex.GetType().Name;
-
-			if (exname1 == "UnauthorizedAccessException") {
+			if (ex.GetType().Name == "UnauthorizedAccessException") {
 				return true;
 			}
 			return false;
@@ -1472,8 +1470,7 @@ using Ionic.Zlib;
 					outputfs.Close(false);
 				}
 			} else {
-				ManualResetEvent[] a1 = new ManualResetEvent[1];
-				a1[0] = new ManualResetEvent(false);
+				ManualResetEvent operationDone = new ManualResetEvent(false);
 
 				ProgressWindow pw = new ProgressWindow();
 
@@ -1502,7 +1499,7 @@ using Ionic.Zlib;
 					pw.ClosePerformsTransfer = true;
 				}
 
-				ThreadPool.QueueUserWorkItem(new WaitCallback(DoLongOperation), new object[] { inputfs, outputfs, patternIn, a1[0], strSaveInFolder, strOptions, nonOptionsOut, SaveAsFiles });
+				ThreadPool.QueueUserWorkItem(new WaitCallback(DoLongOperation), new object[] { inputfs, outputfs, patternIn, operationDone, strSaveInFolder, strOptions, nonOptionsOut, SaveAsFiles });
 				HWND hWnd = new HWND(GetForegroundWindow());
 
 				// Inhibit focus problem on debugger - execute mainform without owner
@@ -1511,7 +1508,7 @@ using Ionic.Zlib;
 				}
 				pw.ShowDialog(hWnd);
 
-				WaitHandle.WaitAll(a1);
+				operationDone.WaitOne();
 
 				// Release file handles
 				if (inputfs is IDisposable)
@@ -1649,7 +1646,6 @@ using Ionic.Zlib;
 				}
 
 				bool bCopyiXplorers = false;
-				string mySourceFolder = null;
 
 				if (!bLoadiXplorer) {
 					bLoadiXplorer = bootfromfs.fs is ZipFolder;
@@ -1699,7 +1695,7 @@ using Ionic.Zlib;
 					
 				if (bLoadiXplorer) {
 
-					string FoundName = mySourceFolder;
+					string FoundName = null;
 					LocateFile("*.exe", ref FoundName, "vdc-explorer.exe", true, true);
 
 					// Cannot locate file on read-only filesystem
@@ -1724,9 +1720,7 @@ using Ionic.Zlib;
 								cmdLine[v] = '"' + cmdLine[v] + '"';
 							}
 						}
-						string cmdLine2 = String.Join(" ", cmdLine.ToArray());
-
-						Process.Start(Path.Combine(exedir, FoundName), cmdLine2);
+						Process.Start(Path.Combine(exedir, FoundName), String.Join(" ", cmdLine.ToArray()));
 						return 0;
 					}
 
