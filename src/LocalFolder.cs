@@ -72,7 +72,7 @@ namespace FSUtilsNS {
 
 		public override FileOrFolderAttributes GetAttributes(string file, string attributes = "lastaccesstime,creationtime,lastwritetime,attributes") {
 			string p = FullPath(file);
-			FileSystemInfo info = Directory.Exists(p) ? new DirectoryInfo(p) : (FileSystemInfo)new FileInfo(p);
+			FileSystemInfo info = Directory.Exists(p) ? new DirectoryInfo(p) : new FileInfo(p);
 			if (!info.Exists)
 				throw new FileNotFoundException("Could not find file '" + p + "'", p);
 
