@@ -18,7 +18,8 @@ namespace FSUtilsNS.Tests {
 
 		[Fact]
 		public void CompressesAFolderWithItsOptions() {
-			string dir = NewFolder(), src = NewSource(dir);
+			string dir = NewFolder();
+			NewSource(dir);
 			var r = Run(dir, "/c", "src", "out.zip", "/mx9", "/savein", "pre", "/opt", "nohidden", "/time", "/v");
 			Assert.Equal(0, r.Code);
 			Assert.Contains("Used time: ", r.Output);
@@ -30,7 +31,8 @@ namespace FSUtilsNS.Tests {
 
 		[Fact]
 		public void CopiesOnlyMatchingFiles() {
-			string dir = NewFolder(), src = NewSource(dir);
+			string dir = NewFolder();
+			NewSource(dir);
 			Assert.Equal(0, Run(dir, "/c", "src\\sub\\*.txt", "txts.zip").Code);
 			Assert.Equal(new[] { "c.txt" }, Entries(Path.Combine(dir, "txts.zip")));
 		}
@@ -76,7 +78,8 @@ namespace FSUtilsNS.Tests {
 
 		[Fact]
 		public void ProtectsEntriesWithTheSimplePassword() {
-			string dir = NewFolder(), src = NewSource(dir);
+			string dir = NewFolder();
+			NewSource(dir);
 			Assert.Equal(0, Run(dir, "/c", "src", "out.zip", "/pwd").Code);
 			using (ZipFile z = ZipFile.Read(Path.Combine(dir, "out.zip")))
 				Assert.All(z.Entries.Where(e => !e.IsDirectory), e => Assert.True(e.UsesEncryption));
@@ -105,7 +108,8 @@ namespace FSUtilsNS.Tests {
 
 		[Fact]
 		public void TargetExistsEndsAtOnceWhenTheTargetIsMissing() {
-			string dir = NewFolder(), src = NewSource(dir);
+			string dir = NewFolder();
+			NewSource(dir);
 			Assert.Equal(0, Run(dir, "/c", "/targetexists", "src", "dst").Code);
 			Assert.False(Directory.Exists(Path.Combine(dir, "dst")));
 			Directory.CreateDirectory(Path.Combine(dir, "dst"));

@@ -49,7 +49,8 @@ namespace FSUtilsNS.Tests {
 
 		[Fact]
 		public void CancelInTheWindowRollsTheCopyBackAndReturns4() {
-			string dir = NewFolder(), src = NewSource(dir), dst = Path.Combine(dir, "dst");
+			string dir = NewFolder(), dst = Path.Combine(dir, "dst");
+			NewSource(dir);
 			// The worker asks whether to replace a.txt: the user cancels in the window meanwhile.
 			Write(dst, "a.txt", "older");
 			Assert.Equal(FSUtils.EResultCode.eErrAborted, CopyCancelledInTheWindow(dir, "/ui", "src", "dst"));
